@@ -625,6 +625,33 @@ namespace HexTuner.Updater
         public string PreviousVersion { get; internal set; }
     }
 
+    public sealed class UpdateAvailabilityResult
+    {
+        public bool Available { get; internal set; }
+        public string Version { get; internal set; }
+        public string PackageSha256 { get; internal set; }
+        public string EnvelopeSha256 { get; internal set; }
+        public long PackageSize { get; internal set; }
+        public long PublishedAt { get; internal set; }
+        public Uri ReleaseNotesUri { get; internal set; }
+    }
+
+    public sealed class PrepareResult
+    {
+        public bool Ready { get; internal set; }
+        public string Version { get; internal set; }
+        public string PackageSha256 { get; internal set; }
+        public string EnvelopeSha256 { get; internal set; }
+    }
+
+    public sealed class ActiveRetentionVerification
+    {
+        public bool Eligible { get; internal set; }
+        public string Version { get; internal set; }
+        public string PackageSha256 { get; internal set; }
+        public string EnvelopeSha256 { get; internal set; }
+    }
+
     public sealed class BaselineInstallResult
     {
         public bool FreshInstall { get; internal set; }

@@ -16,7 +16,7 @@ namespace HexTuner.CommercialIntegration
             IntegrationPathSecurity.RequirePlainDirectory(bootstrap, "bootstrap directory");
             string updater = Path.Combine(bootstrap, "HexTuner.Updater.exe");
             IntegrationPathSecurity.RequirePlainFile(updater, "updater executable");
-            string root = Directory.GetParent(Path.GetFullPath(bootstrap)).FullName;
+            string root = Directory.GetParent(Path.GetFullPath(bootstrap).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)).FullName;
             return new ProcessStartInfo(updater, WindowsCommandLine.Join(new string[] { "maintain-active-only", "--root", root }))
             {
                 UseShellExecute = false,
