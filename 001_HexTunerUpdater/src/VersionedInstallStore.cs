@@ -469,7 +469,9 @@ namespace HexTuner.Updater
                 {
                     RejectReparse(current, "retention path");
                 }
-                string parent = Path.GetDirectoryName(current.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                // A Unix root trims to nothing and has no parent.
+                string trimmed = current.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                string parent = trimmed.Length == 0 ? null : Path.GetDirectoryName(trimmed);
                 if (String.IsNullOrEmpty(parent) || String.Equals(current, parent, StringComparison.OrdinalIgnoreCase))
                 {
                     break;

@@ -49,10 +49,12 @@ namespace HexTuner.CommercialIntegration
 
                 // Trailing separators are trimmed first. GetDirectoryName of "C:\a\" returns
                 // "C:\a", so without the trim the loop would not move up.
-                string parent = Path.GetDirectoryName(
-                    current.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-                // Stops at the root. For "C:\", the trim gives "C:", which has no parent. The
-                // equality test also ends the loop if a path is its own parent.
+                string trimmed = current.TrimEnd(
+                    Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                string parent = trimmed.Length == 0 ? null : Path.GetDirectoryName(trimmed);
+                // Stops at the root. For "C:\", the trim gives "C:", which has no parent, and a
+                // Unix "/" trims to nothing. The equality test also ends the loop if a path is
+                // its own parent.
                 if (string.IsNullOrEmpty(parent) || string.Equals(
                         parent, current, StringComparison.OrdinalIgnoreCase))
                     break;
