@@ -345,6 +345,13 @@ namespace HexTuner.Tests
         /// </summary>
         public Outcome Setup(string version, Dictionary<string, string> payload = null)
         {
+            Stage(version, payload);
+            return Run.Updater("install-baseline", "--root", Root, "--version", version);
+        }
+
+        /// <summary>Setup's part before install-baseline.</summary>
+        public void Stage(string version, Dictionary<string, string> payload = null)
+        {
             Outcome preflight = Run.Updater("preflight-baseline", "--root", Root, "--version", version);
             Assert.True(preflight.Code == 0, preflight.Output);
             Write(Path.Combine(Root, "versions", ".setup-baseline", version), payload ?? Package.Payload(version));
@@ -353,7 +360,6 @@ namespace HexTuner.Tests
             foreach (string program in new[] { "HexTuner.Bootstrap.exe", "HexTuner.Updater.exe", "HexTuner.UpdateExitLauncher.exe" })
                 File.Copy(Run.Built(program), Path.Combine(bootstrap, program));
             File.Copy(KeyPath, Path.Combine(bootstrap, "hex-tuner-update-public-key.json"));
-            return Run.Updater("install-baseline", "--root", Root, "--version", version);
         }
 
         public static void Write(string directory, Dictionary<string, string> files)

@@ -156,6 +156,68 @@ namespace HexTuner.Tests
             }
         }
 
+        /// <summary>
+        /// A power cut at one step of an activation leaves the tree that the phase hook copies. The
+        /// next run settles it from the journal: before the commit the old version and bootstrap
+        /// come back, after it the new ones stay. Setup or the update then completes.
+        /// </summary>
+        [Theory]
+        [InlineData("setup", "after-new-bootstrap-move", false)]
+        [InlineData("setup", "after-baseline-move", false)]
+        [InlineData("setup", "after-current-commit", true)]
+        [InlineData("repair", "after-bootstrap-repair-new-bootstrap-move", false)]
+        [InlineData("update", "after-update-move", false)]
+        [InlineData("update", "after-update-current-commit", true)]
+        public void AnActivationCutOffAtOneStepIsSettledByTheNextRun(string operation, string phase, bool committed)
+        {
+            using (InstallRoot install = new InstallRoot())
+            using (TestHttpsServer server = new TestHttpsServer())
+            {
+                Assert.Equal(0, install.Setup("1.0.0").Code);
+                string version = operation == "repair" ? "1.0.0" : "1.1.0";
+                string launcher = Path.Combine(install.Root, "bootstrap", "HexTuner.UpdateExitLauncher.exe");
+                if (operation == "repair") File.Delete(launcher);
+                server.Publish(install.Signer, version, Package.Zip(Package.Payload(version)));
+                string cut = install.Folder["cut"];
+                VersionedInstallStore store = new VersionedInstallStore(install.Root, new HttpsUpdateTransport(), new WindowsAuthenticodeVerifier(), null,
+                    reached => { if (reached == phase) { CopyTree(install.Root, cut); throw new IOException("power cut"); } });
+                if (operation == "update")
+                    Assert.Throws<UpdaterException>(() => store.Apply(new Uri(server.ManifestUrl), ReleaseSigner.Channel, UpdatePublicKey.Load(install.KeyPath)));
+                else
+                {
+                    install.Stage(version);
+                    Assert.Throws<UpdaterException>(() => store.InstallBaseline(version));
+                }
+                Directory.Delete(install.Root, true);
+                Directory.Move(cut, install.Root);
+
+                Assert.Equal(0, install.Updater("maintain-active-only", "--root", install.Root).Code);
+                Assert.Equal("active_version=" + (committed ? version : "1.0.0"), install.Updater("status", "--root", install.Root).Lines[0]);
+                Assert.True(File.Exists(Path.Combine(install.Root, "bootstrap", "HexTuner.Bootstrap.exe")));
+                foreach (string journal in new[] { "setup-activation.json", "setup-bootstrap-repair.json", "update-activation.json" })
+                    Assert.False(File.Exists(Path.Combine(install.Root, ".updater", journal)), journal);
+                if (!committed)
+                {
+                    Outcome retry = operation == "update" ? install.Updater("apply", install.Options("--manifest-url", server.ManifestUrl)) : install.Setup(version);
+                    Assert.True(retry.Code == 0, retry.Output);
+                }
+                Assert.Equal("active_version=" + version, install.Updater("status", "--root", install.Root).Lines[0]);
+                Assert.Equal(new[] { version }, Directory.GetDirectories(Path.Combine(install.Root, "versions")).Select(Path.GetFileName).Where(name => name[0] != '.'));
+                Assert.True(File.Exists(launcher));
+            }
+        }
+
+        private static void CopyTree(string source, string destination)
+        {
+            Directory.CreateDirectory(destination);
+            // The lock is held open by the interrupted run; the operating system releases it at a
+            // power cut.
+            foreach (string file in Directory.GetFiles(source).Where(file => Path.GetFileName(file) != "operation.lock"))
+                File.Copy(file, Path.Combine(destination, Path.GetFileName(file)));
+            foreach (string directory in Directory.GetDirectories(source))
+                CopyTree(directory, Path.Combine(destination, Path.GetFileName(directory)));
+        }
+
         [Theory]
         [InlineData("status", "--root")]
         [InlineData("status", "--root", "x", "--root", "y")]
