@@ -25,7 +25,7 @@ namespace HexTuner.Updater
         private readonly IUpdateTransport transport;
         private readonly IAuthenticodeVerifier authenticodeVerifier;
         private readonly Action beforeCurrentCommit;
-        private readonly Action<string> setupPhaseHook;
+        private readonly Action<string> checkpointHook;
 
         public VersionedInstallStore(string installRoot)
             : this(installRoot, new HttpsUpdateTransport(), new WindowsAuthenticodeVerifier(), null, null)
@@ -71,7 +71,7 @@ namespace HexTuner.Updater
             transport = updateTransport;
             authenticodeVerifier = signatureVerifier;
             beforeCurrentCommit = currentCommitHook;
-            setupPhaseHook = phaseHook;
+            checkpointHook = phaseHook;
         }
 
         public string RootPath
@@ -767,7 +767,7 @@ namespace HexTuner.Updater
                 }
                 VerifyOwnedRuntime(current.ActiveVersion);
                 var activeFiles = ReadOwnership(current.ActiveVersion);
-                SetupPhase("before-retention-pointer");
+                Checkpoint("before-retention-pointer");
                 string previous = current.PreviousVersion;
                 // Once an earlier run has cleared the pointer in current.json, the predecessor is
                 // recovered from the active ledger. LegacyVersionIsOwned can then still recognise
@@ -794,7 +794,7 @@ namespace HexTuner.Updater
                     activated.PreviousPath = null;
                 }
                 result.PolicyApplied = true;
-                SetupPhase("after-retention-pointer");
+                Checkpoint("after-retention-pointer");
                 foreach (string directory in Directory.GetDirectories(versions))
                 {
                     string version = Path.GetFileName(directory);
@@ -945,7 +945,7 @@ namespace HexTuner.Updater
                 result.Details.Add("Unknown or changed files preserved at " + preservation);
             }
 
-            SetupPhase("before-retention-delete");
+            Checkpoint("before-retention-delete");
             foreach (string relative in deletable)
             {
                 // The journal and the active pointer are re-read before every single delete. If an
@@ -966,7 +966,7 @@ namespace HexTuner.Updater
                         throw new IOException("An inactive file changed during retention; it was left untouched.");
                     }
                     File.Delete(source);
-                    SetupPhase("after-retention-file-delete");
+                    Checkpoint("after-retention-file-delete");
                 }
             }
             // Only empty directories are removed. If any file remains because it was locked or
@@ -1207,7 +1207,7 @@ namespace HexTuner.Updater
             // roll forward or back: current.json naming the new version means committed, anything
             // else means roll back.
             WriteSetupJournal(next.ActiveVersion, next.PreviousVersion, backupName, hadBootstrap);
-            SetupPhase("after-journal");
+            Checkpoint("after-journal");
             try
             {
                 // The ledger is captured from the staged tree before it moves, so
@@ -1218,19 +1218,19 @@ namespace HexTuner.Updater
                 {
                     Directory.Move(bootstrapPath, backupPath);
                 }
-                SetupPhase("after-old-bootstrap-move");
+                Checkpoint("after-old-bootstrap-move");
                 Directory.Move(stagedBootstrap, bootstrapPath);
-                SetupPhase("after-new-bootstrap-move");
+                Checkpoint("after-new-bootstrap-move");
                 // The order is old bootstrap to backup, new bootstrap into place, then the
                 // baseline into versions. Recovery relies on this order to tell which directories
                 // exist at each step.
                 Directory.Move(staged, target);
-                SetupPhase("after-baseline-move");
+                Checkpoint("after-baseline-move");
                 // The moved runtime is compared with the ledger before current.json is committed,
                 // so a tree changed during the move is never activated.
                 VerifyOwnedRuntime(next.ActiveVersion);
                 WriteCurrent(next, replace);
-                SetupPhase("after-current-commit");
+                Checkpoint("after-current-commit");
             }
             catch (Exception ex)
             {
@@ -1255,26 +1255,26 @@ namespace HexTuner.Updater
         /// Named checkpoint passed to the optional phase hook. An exception thrown by the hook is
         /// handled by the surrounding catch like any failure at that point.
         /// </summary>
-        private void SetupPhase(string phase)
+        private void Checkpoint(string phase)
         {
-            if (setupPhaseHook != null)
+            if (checkpointHook != null)
             {
-                setupPhaseHook(phase);
+                checkpointHook(phase);
             }
         }
 
         private void MoveUpdateAndCommit(string staging, string target, string operation, CurrentInstallation next)
         {
             WriteUpdateJournal(next.ActiveVersion, next.PreviousVersion, operation);
-            SetupPhase("after-update-journal");
+            Checkpoint("after-update-journal");
             try
             {
                 CaptureStagedOwnership(staging, next.ActiveVersion, next.PreviousVersion);
                 Directory.Move(staging, target);
-                SetupPhase("after-update-move");
+                Checkpoint("after-update-move");
                 VerifyOwnedRuntime(next.ActiveVersion);
                 WriteCurrent(next, true);
-                SetupPhase("after-update-current-commit");
+                Checkpoint("after-update-current-commit");
             }
             catch (Exception ex)
             {
@@ -1388,10 +1388,10 @@ namespace HexTuner.Updater
                     {
                         throw new UpdaterException(UpdaterError.InstallState, "Update recovery could not clear its staging tree.");
                     }
-                    SetupPhase("after-update-staging-delete");
+                    Checkpoint("after-update-staging-delete");
                 }
                 TryDeleteFile(partial);
-                SetupPhase("after-update-package-delete");
+                Checkpoint("after-update-package-delete");
                 ClearUncommittedOwnership(version);
                 TryDeleteFile(updateJournalPath);
                 // A journal that cannot be deleted is an error. Leaving it would defer retention
@@ -1427,21 +1427,21 @@ namespace HexTuner.Updater
             }
 
             WriteBootstrapRepairJournal(version, backupName, hadBootstrap, false, false);
-            SetupPhase("after-bootstrap-repair-journal");
+            Checkpoint("after-bootstrap-repair-journal");
             try
             {
                 if (hadBootstrap)
                 {
                     Directory.Move(bootstrapPath, backupPath);
                 }
-                SetupPhase("after-bootstrap-repair-old-bootstrap-move");
+                Checkpoint("after-bootstrap-repair-old-bootstrap-move");
                 Directory.Move(stagedBootstrap, bootstrapPath);
-                SetupPhase("after-bootstrap-repair-new-bootstrap-move");
+                Checkpoint("after-bootstrap-repair-new-bootstrap-move");
                 ValidateBootstrapTree(bootstrapPath);
                 // The second journal write marks the commit. Before it, recovery restores the old
                 // bootstrap; after it, recovery keeps the new one and discards the backup.
                 WriteBootstrapRepairJournal(version, backupName, hadBootstrap, true, true);
-                SetupPhase("after-bootstrap-repair-commit");
+                Checkpoint("after-bootstrap-repair-commit");
             }
             catch (Exception ex)
             {
@@ -1949,11 +1949,11 @@ namespace HexTuner.Updater
                 }
                 if (String.Equals(Path.GetFullPath(destination), Path.GetFullPath(currentPath), StringComparison.OrdinalIgnoreCase))
                 {
-                    SetupPhase("after-current-temp-write");
+                    Checkpoint("after-current-temp-write");
                 }
                 if (String.Equals(Path.GetFullPath(directory), Path.GetFullPath(OwnershipRoot), StringComparison.OrdinalIgnoreCase))
                 {
-                    SetupPhase("after-ownership-temp-write");
+                    Checkpoint("after-ownership-temp-write");
                 }
                 // replace requires the destination to exist already, and no replace requires it to
                 // be absent. A state file appearing or disappearing mid-operation therefore fails
@@ -2812,7 +2812,7 @@ namespace HexTuner.Updater
                         handles.Add(new FileStream(OwnedFilePath(extracted, relative), FileMode.Open, FileAccess.Read, FileShare.Read));
                         handles.Add(new FileStream(OwnedFilePath(active, relative), FileMode.Open, FileAccess.Read, FileShare.Read));
                     }
-                    SetupPhase("before-retention-migration-adoption");
+                    Checkpoint("before-retention-migration-adoption");
                     // Everything is checked again after the hook point. The pointer, the trust
                     // root and both trees must be unchanged before the ledger is written.
                     MigrationCurrent(expectedVersion);
@@ -2836,7 +2836,7 @@ namespace HexTuner.Updater
                         // active tree, so it records the verified bytes.
                         CaptureStagedOwnership(extracted, expectedVersion, proof.Previous);
                     }
-                    SetupPhase("after-retention-migration-adoption");
+                    Checkpoint("after-retention-migration-adoption");
                     return FinalizeActiveOnly(null);
                 }
                 catch (UpdaterException)
