@@ -729,7 +729,7 @@ namespace HexTuner.Updater
             {
                 try
                 {
-                    FileAttributes ignored = File.GetAttributes(journal);
+                    File.GetAttributes(journal);
                     return true;
                 }
                 catch (FileNotFoundException)
@@ -840,8 +840,7 @@ namespace HexTuner.Updater
             {
                 return true;
             }
-            string exe = Path.Combine(directory, "HEX-Tuner.exe");
-            FileVersionInfo info = FileVersionInfo.GetVersionInfo(exe);
+            FileVersionInfo info = FileVersionInfo.GetVersionInfo(executable);
             return String.Equals(info.ProductName, "HEX Tuner", StringComparison.Ordinal) && String.Equals(info.CompanyName, "ECU Service", StringComparison.Ordinal) && File.Exists(Path.Combine(directory, "FormulaCatalogue.exe")) && File.Exists(Path.Combine(directory, "commercial-settings.json")) && File.Exists(Path.Combine(directory, "HexTuner.Licensing.dll"));
         }
 
@@ -870,18 +869,18 @@ namespace HexTuner.Updater
             {
                 throw new IOException("Unowned version directory was left untouched.");
             }
-            var preserve = new HashSet<string>(activeFiles.Keys, StringComparer.OrdinalIgnoreCase);
+            var knownFiles = new HashSet<string>(activeFiles.Keys, StringComparer.OrdinalIgnoreCase);
             string[] exactEntries = new string[] { "HEX-Tuner.exe", "HEX-Tuner.exe.config", "FormulaCatalogue.exe", "FormulaCatalogue.exe.config", "HexTuner.CommercialIntegration.dll", "HexTuner.CommercialIntegration.dll.config", "HexTuner.Licensing.dll", "commercial-settings.json", "run.py", "THIRD_PARTY_LICENSES.txt" };
             foreach (string entry in exactEntries)
             {
-                preserve.Add(entry);
+                knownFiles.Add(entry);
             }
 
             string baseDirectory = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             List<string> files = new List<string>(Directory.GetFiles(directory, "*", SearchOption.AllDirectories));
             List<string> preserved = new List<string>();
             List<string> deletable = new List<string>();
-            Dictionary<string, string> moveDigests = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, string> deletableDigests = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string file in files)
             {
                 string relative = OwnedRelative(Path.GetFullPath(file).Substring(baseDirectory.Length).Replace(Path.DirectorySeparatorChar, '/'));
@@ -889,11 +888,11 @@ namespace HexTuner.Updater
                 // product list. When a ledger exists, its current digest must also equal the
                 // ledger digest. Everything else is treated as a user or changed file and moved
                 // aside under preserved-user-files.
-                bool knownAndOwned = preserve.Contains(relative) && (!hasOwnership || (owned.TryGetValue(relative, out var owner) && HexEncoding.FixedTimeEquals(FileDigest(file), owner)));
+                bool knownAndOwned = knownFiles.Contains(relative) && (!hasOwnership || (owned.TryGetValue(relative, out var owner) && HexEncoding.FixedTimeEquals(FileDigest(file), owner)));
                 if (knownAndOwned)
                 {
                     deletable.Add(relative);
-                    moveDigests.Add(relative, FileDigest(file));
+                    deletableDigests.Add(relative, FileDigest(file));
                 }
                 else
                 {
@@ -906,7 +905,7 @@ namespace HexTuner.Updater
                 // the files about to be deleted. A retry after a crash then reads that ledger
                 // instead of the legacy heuristics. ReadOwnership accepts this policy only when
                 // activeOnly is false.
-                WriteOwnershipInventory(moveDigests, version, null, "retired-only-v1");
+                WriteOwnershipInventory(deletableDigests, version, null, "retired-only-v1");
             }
 
             // Opening every file with FileShare.None fails while any other process holds one of
@@ -961,7 +960,7 @@ namespace HexTuner.Updater
                     // The file is hashed again just before deletion. If its contents changed since
                     // the inventory was taken, the whole version is abandoned rather than deleting
                     // data that was never verified.
-                    if (!HexEncoding.FixedTimeEquals(FileDigest(source), moveDigests[relative]))
+                    if (!HexEncoding.FixedTimeEquals(FileDigest(source), deletableDigests[relative]))
                     {
                         throw new IOException("An inactive file changed during retention; it was left untouched.");
                     }
@@ -2372,7 +2371,7 @@ namespace HexTuner.Updater
         {
             try
             {
-                foreach (string directory in Directory.GetDirectories(control))
+                if (Directory.GetDirectories(control).Length != 0)
                 {
                     throw new UpdaterException(UpdaterError.InstallState, "An uninitialized install contains updater control data.");
                 }
