@@ -80,8 +80,8 @@ namespace HexTuner.Updater
                 long extractedSize = values.RequireInteger("extracted_size"), fileCount = values.RequireInteger("file_count");
                 // Bounded by the default constant, not by the caller's maximumPackageBytes.
                 if (extractedSize < 1L || extractedSize > DefaultMaximumPackageBytes) throw new FormatException("The signed extracted-size limit is invalid.");
-                // The 4096 cap keeps the checked int cast below from overflowing.
-                if (fileCount < 1L || fileCount > 4096L) throw new FormatException("The signed file-count limit is invalid.");
+                // The archive entry cap keeps the checked int cast below from overflowing.
+                if (fileCount < 1L || fileCount > SafeZipExtractor.MaximumEntries) throw new FormatException("The signed file-count limit is invalid.");
                 string entryPoint = values.RequireString("entrypoint", 260); ValidateEntryPoint(entryPoint);
                 string policy = values.RequireString("package_signature_policy", 64); string publisher = null, thumbprint = null;
                 // htu1-sha256-v1 forbids both Authenticode fields. authenticode-v1 requires the
