@@ -114,8 +114,8 @@ namespace HexTuner.InstallerTerms {
                         // Only a paragraph's last line also consumes the break after it, so lines
                         // cover the text with no gaps.
                         int consumed = visible + (best == starts.Length ? next - paragraphEnd : 0);
-                        var width0 = Measure(graphics, font, paragraph.Substring(first, visible), format);
-                        lines.Add(new TermsLine(paragraphStart + first, consumed, visible, width0));
+                        var lineWidth = Measure(graphics, font, paragraph.Substring(first, visible), format);
+                        lines.Add(new TermsLine(paragraphStart + first, consumed, visible, lineWidth));
                         offset = best;
                     }
                     paragraphStart = next;

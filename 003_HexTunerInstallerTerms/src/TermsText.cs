@@ -8,8 +8,8 @@ namespace HexTuner.InstallerTerms {
             byte[] data = File.ReadAllBytes(path);
             // A leading UTF-8 byte order mark is skipped, and invalid byte sequences throw instead
             // of printing replacement characters.
-            var preamble = data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF;
-            var value = new UTF8Encoding(false, true).GetString(data, preamble ? 3 : 0, data.Length - (preamble ? 3 : 0));
+            var hasPreamble = data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF;
+            var value = new UTF8Encoding(false, true).GetString(data, hasPreamble ? 3 : 0, data.Length - (hasPreamble ? 3 : 0));
             if (String.IsNullOrWhiteSpace(value)) throw new InvalidDataException("متن شرایط خالی است.");
             return value;
         }

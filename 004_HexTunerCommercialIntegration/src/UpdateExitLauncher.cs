@@ -285,10 +285,9 @@ namespace HexTuner.CommercialIntegration
                     actual.Version,
                     actual.PackageSha256,
                     actual.EnvelopeSha256);
-                bool presentationValue = presentation == "1";
                 // The flag is passed on only when the updater answers the probe with exactly
                 // PRESENTATION 1.
-                if (presentationValue && CanPresent(layout.UpdaterPath))
+                if (presentation == "1" && CanPresent(layout.UpdaterPath))
                     arguments += " --presentation 1";
                 ProcessStartInfo update = CreateElevatedUpdaterStartInfo(
                     layout.UpdaterPath, arguments);
